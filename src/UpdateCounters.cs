@@ -20,6 +20,20 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 		// set the tracing level
 		TraceSwitch m_traceSwitch = new TraceSwitch( "CounterUpdate", "top level service object" );
 
+		public UpdateCounters( string szRtrExportCommandLine, string szRtrCounterRegCommandLine, int sleep_ms, int iTraceLevel )
+		{
+			// the root of the counter tree, holding the counter categories
+			m_data = new CoData( "RTR" );
+			m_mon_cmd_line = szRtrExportCommandLine;
+			m_reg_cmd_line = szRtrCounterRegCommandLine;
+			m_sleep_ms = sleep_ms;
+			// renew the registration with the target nodes once a minute
+			m_RegUpdateInterval = new TimeSpan( 0, 1, 0 );
+			// -1 means no trace level was given
+			if( iTraceLevel != -1 )
+				m_traceSwitch.Level = (TraceLevel)iTraceLevel;
+		}
+
 		private static void displayHelp()
 		{
 			Console.WriteLine( "" );
@@ -240,9 +254,8 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 			string instanceName;
 
 			instanceName = counterInstanceNode.SelectSingleNode( "Name" ).InnerText;
-			// Only a "$" after the first character triggers replacement; a name starting with "$"
-			// and containing no other "$" keeps it.
-			if( instanceName.IndexOf( "$" ) > 0 )
+			// replace any "$" by "-"
+			if( instanceName.IndexOf( "$" ) >= 0 )
 				instanceName = instanceName.Replace( "$", "-" );
 			// trim trailing whitespace
 			instanceName = instanceName.TrimEnd( null );
