@@ -300,10 +300,9 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 			DateTime dt_pass_now;
 			TimeSpan dt_diff;
 
-			Thread inputReader = startInputReadThread();
-		
 			// control main counter update loop
 			m_continue = true;
+			Thread inputReader = startInputReadThread();
 
 			// process events continuously until he reader thread tells us to end
 			while( m_continue == true )
@@ -503,6 +502,10 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 			// Blocks until the child closes its output; a child that never exits stalls the main
 			// loop.
 			String sRstOut = srOut.ReadToEnd();
+			// wait for the child to end and release its handles
+			prst.WaitForExit();
+			srOut.Close();
+			prst.Close();
 
 			return( sRstOut );
 		}
