@@ -335,8 +335,7 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 
 		public string nextUpdateXml() 
 		{ 
-			string retVal = getRtrChildOutput( m_mon_cmd_line );
-			return retVal;
+			return( getRtrChildOutput( m_mon_cmd_line ) );
 		}
 
 		//----------------------------------------------------------------
@@ -370,7 +369,7 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 
 		private void recordTrace( string szTraceString, TraceLevel messageLevel )
 		{
-			if( (int)m_traceSwitch.Level >= (int)messageLevel )
+			if( m_traceSwitch.Level >= messageLevel )
 				Console.WriteLine( szTraceString );
 		}
 		
@@ -514,7 +513,7 @@ namespace IXVEVO.RTR.Management.CounterUpdater
 		private void waitStdin()
 		{
 			// Any single character, or end of input, ends the loop after the current pass.
-			int v = Console.In.Read();
+			Console.In.Read();
 			m_continue = false;
 		}
 
